@@ -59,5 +59,8 @@ function pairing(key) {
   });
 }
 
+// A pairing link opened where this page already stands changes only the hash: start again with it.
+addEventListener("hashchange", () => location.reload());
+
 const key = new URLSearchParams(location.hash.slice(1)).get("pair");
 if (key) pairing(key); else home();
