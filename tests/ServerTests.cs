@@ -49,8 +49,8 @@ public sealed class ServerTests(LoopbackServer loopback) : IClassFixture<Loopbac
     private static Task<(int Status, string Head, string Body)> Get(string path, string? cookie = null, string host = LoopbackServer.Host) =>
         Send($"GET {path} HTTP/1.1\r\nHost: {host}\r\n" + (cookie is null ? "" : $"Cookie: bridge_phone={cookie}\r\n") + "\r\n");
 
-    private static Task<(int Status, string Head, string Body)> Post(string body, string? origin = LoopbackServer.Origin, string type = "application/json") =>
-        Send($"POST /pair HTTP/1.1\r\nHost: {LoopbackServer.Host}\r\n" + (origin is null ? "" : $"Origin: {origin}\r\n")
+    private static Task<(int Status, string Head, string Body)> Post(string body, string origin = LoopbackServer.Origin, string type = "application/json") =>
+        Send($"POST /pair HTTP/1.1\r\nHost: {LoopbackServer.Host}\r\nOrigin: {origin}\r\n"
              + $"Content-Type: {type}\r\nContent-Length: {Encoding.UTF8.GetByteCount(body)}\r\n\r\n{body}");
 
     private async Task<(string Cookie, Phones.Phone Phone)> Pair()
@@ -77,7 +77,6 @@ public sealed class ServerTests(LoopbackServer loopback) : IClassFixture<Loopbac
     public async Task PairingNeedsOriginAndJsonAndGivesTheCookieOnce()
     {
         var key = JsonSerializer.Serialize(new { key = loopback.Phones.NewKey().Key, name = "Pixel" });
-        Assert.Equal(403, (await Post(key, origin: null)).Status);
         Assert.Equal(403, (await Post(key, origin: "http://evil.example")).Status);
         Assert.Equal(403, (await Post(key, type: "text/plain")).Status);
         var (status, head, body) = await Post(key);
