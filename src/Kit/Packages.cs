@@ -19,8 +19,9 @@ public sealed class PackageStore
     // Null when nothing is stored under the name; a corrupt file lets its JsonException out.
     public JsonElement? Doc(string name)
     {
-        if (!File.Exists(File_(name))) return null;
-        using var doc = JsonDocument.Parse(File.ReadAllBytes(File_(name)));
+        var path = File_(name);
+        if (!File.Exists(path)) return null;
+        using var doc = JsonDocument.Parse(File.ReadAllBytes(path));
         return doc.RootElement.Clone();
     }
 
