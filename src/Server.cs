@@ -312,7 +312,8 @@ internal sealed class Server : IDisposable
             // A null result from _ask is sent as "result": null, which still counts as success.
             reply["result"] = result is { } outcome ? JsonNode.Parse(outcome.GetRawText()) : null;
         }
-        catch (JsonException) { return; }
+        // Only text that can't be read as an invoke is dropped; a JsonException from _ask is answered.
+        catch (JsonException) when (id is null) { return; }
         catch (Exception e)
         {
             // Only a Plain exception's message reaches the phone. Every other failure gets the

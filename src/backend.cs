@@ -24,8 +24,8 @@ internal sealed class BackEnd : IBackEnd
     /// </summary>
     private readonly ConcurrentDictionary<long, TaskCompletionSource<JsonElement?>> _waiting = new();
     /// <summary>
-    /// This lock guards _server, _self and _problem. The timer thread and window calls both change
-    /// them.
+    /// This lock guards _server, _certificate, _self, _problem and _disposed. The timer thread and
+    /// window calls both change them.
     /// </summary>
     private readonly object _lock = new();
     private readonly System.Threading.Timer _timer;
@@ -33,9 +33,11 @@ internal sealed class BackEnd : IBackEnd
     private IReadOnlyList<Server.App> _apps = Array.Empty<Server.App>();
     private bool _appsKnown;
     private Server? _server;
+    private X509Certificate2? _certificate;
     private Tailnet.Self? _self;
     private string? _problem = "Starting…";
     private long _seq;
+    private bool _disposed;
 
     public BackEnd()
     {
@@ -56,17 +58,25 @@ internal sealed class BackEnd : IBackEnd
         if (!_appsKnown) Notify?.Invoke("mobile.ready", null);
         lock (_lock)
         {
+            if (_disposed) return;
             // A null result means Tailscale is signed out or not running. The server stops, and
             // the reason is kept for the window to show.
             var self = Tailnet.Read(out var problem);
             if (self is null) { Stop(problem); return; }
 
-            // Keep the server and phones we have while Tailscale still says the same.
-            if (_server is not null && _self == self) return;
+            // Keep the server and phones we have while Tailscale still says the same, until the
+            // certificate served comes within the fourteen days in which Tailnet renews it.
+            if (_server is not null && _self == self && _certificate!.NotAfter > DateTime.Now.AddDays(14)) return;
 
             // A failed certificate leaves no server, because the phones reach it only over HTTPS.
             var certificate = Tailnet.Certificate(self, out var error);
             if (certificate is null) { Stop(error); return; }
+            // A renewal that gave back the certificate already served keeps the server as it is.
+            if (_server is not null && _self == self && certificate.Thumbprint == _certificate!.Thumbprint)
+            {
+                certificate.Dispose();
+                return;
+            }
 
             // The old server is stopped before the new one binds, so the port is free to reuse.
             Stop(null);
@@ -89,6 +99,7 @@ internal sealed class BackEnd : IBackEnd
                 _phones,
                 () => _apps,
                 Ask);
+            _certificate = certificate;
             _problem = null;
             Log.Info("mobile: serving on this PC's Tailscale address");
         }
@@ -323,7 +334,12 @@ internal sealed class BackEnd : IBackEnd
     public void Dispose()
     {
         _timer.Dispose();
-        // The timer is disposed first, so no Refresh can start a server after this stop.
-        lock (_lock) Stop(null);
+        // A Refresh that the timer had already begun waits for this lock, then finds _disposed
+        // and starts no server after this stop.
+        lock (_lock)
+        {
+            _disposed = true;
+            Stop(null);
+        }
     }
 }
