@@ -130,6 +130,9 @@ internal static class Tailnet
 
     public sealed record Self(string Name, string Dns, IPAddress Address);
 
+    /// <summary>How long before its end a certificate is renewed.</summary>
+    internal static readonly TimeSpan Renewal = TimeSpan.FromDays(14);
+
     /// <summary>
     /// The certificate this PC serves under, fetching or renewing one first if need be.
     /// </summary>
@@ -150,7 +153,7 @@ internal static class Tailnet
             var have = Load(crt, key);
             // Tailscale renews once it is close to lapsing; asking early costs nothing and
             // stops a PC that has been shut off for a while from serving one over.
-            if (have is not null && have.NotAfter > DateTime.Now.AddDays(14))
+            if (have is not null && have.NotAfter > DateTime.Now.Add(Renewal))
                 return have;
 
             // Ninety seconds because issuing a certificate waits on the certificate authority, not

@@ -65,14 +65,15 @@ internal sealed class BackEnd : IBackEnd
             if (self is null) { Stop(problem); return; }
 
             // Keep the server and phones we have while Tailscale still says the same, until the
-            // certificate served comes within the fourteen days in which Tailnet renews it.
-            if (_server is not null && _self == self && _certificate!.NotAfter > DateTime.Now.AddDays(14)) return;
+            // certificate served comes within the time in which Tailnet renews it.
+            var serving = _server is not null && _self == self;
+            if (serving && _certificate!.NotAfter > DateTime.Now.Add(Tailnet.Renewal)) return;
 
             // A failed certificate leaves no server, because the phones reach it only over HTTPS.
             var certificate = Tailnet.Certificate(self, out var error);
             if (certificate is null) { Stop(error); return; }
             // A renewal that gave back the certificate already served keeps the server as it is.
-            if (_server is not null && _self == self && certificate.Thumbprint == _certificate!.Thumbprint)
+            if (serving && certificate.Thumbprint == _certificate!.Thumbprint)
             {
                 certificate.Dispose();
                 return;
