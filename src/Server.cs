@@ -19,7 +19,7 @@ namespace Bridge.Mobile;
 /// <summary>
 /// The phone side. One listener, two faces: pairing pages and frontend files go to every connection, the
 /// tool itself and everything it runs go only to connections holding a device cookie. The PC's Wi-Fi address
-/// plus the port are the whole connection string — nothing else is registered or contacted (design.md 2.3).
+/// plus the port are the whole connection string — nothing else is registered or contacted.
 /// </summary>
 internal sealed class Server : IDisposable
 {
@@ -29,7 +29,7 @@ internal sealed class Server : IDisposable
     private const int MaxHeader = 16 * 1024;
     private const int MaxBody = 64 * 1024;
     private const int MaxMessage = 2 * 1024 * 1024;     // an invoke is this wide at most; so is an answer
-    private const int MaxConnections = 64;              // anyone on the network can knock (NFR-SEC-04)
+    private const int MaxConnections = 64;              // anyone on the network can knock
     private const string Cookie = "bridge_phone";
 
     private readonly TcpListener _listener;
@@ -42,7 +42,7 @@ internal sealed class Server : IDisposable
     private readonly Func<string, string, JsonElement?, Task<JsonElement?>> _ask;
     private readonly CancellationTokenSource _stop = new();
     private int _open;
-    private const string MobileId = "bridge-mobile";   // only the assets page, and only for phones (design-extra.md: Phone view)
+    private const string MobileId = "bridge-mobile";   // only the assets page, and only for phones
     private readonly ConcurrentDictionary<WebSocket, (string App, SemaphoreSlim Gate)> _links = new();
 
     public Server(IPAddress address, string host, string pc, X509Certificate2? certificate, string web, Phones phones,
@@ -97,7 +97,7 @@ internal sealed class Server : IDisposable
         if (_certificate is not null)
         {
             var tls = new SslStream(stream, leaveInnerStreamOpen: false);
-            // TLS 1.2 at least (FR-X2 floor, OQ-03: Android's SignalR client), 1.3 too.
+            // TLS 1.2 at least (Android's SignalR client), 1.3 too.
             await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
             {
                 ServerCertificate = _certificate,
@@ -115,7 +115,7 @@ internal sealed class Server : IDisposable
             // name that merely resolves to this PC is refused.
             if (!string.Equals(request.Header("host"), _host, StringComparison.OrdinalIgnoreCase))
             {
-                await Reply(stream, 421, "text/plain", "Not this PC."u8.ToArray());     // DNS rebinding, C09 (NFR-SEC-04)
+                await Reply(stream, 421, "text/plain", "Not this PC."u8.ToArray());     // DNS rebinding
                 return;
             }
             // Find runs before routing, so every branch below sees the same phone, or null when
@@ -125,7 +125,7 @@ internal sealed class Server : IDisposable
             // POST is accepted only for /pair. Every other route is GET only.
             if (request.Method == "POST" && request.Path == "/pair") { await Pair(stream, request, hurry.Token); return; }
             if (request.Method != "GET") { await Reply(stream, 405, "text/plain", "Not allowed."u8.ToArray()); return; }
-            if (request.Path.StartsWith("/theme/", StringComparison.Ordinal))     // same shape as the other face's; a named policy runs on top (design-extra.md)
+            if (request.Path.StartsWith("/theme/", StringComparison.Ordinal))     // same shape as the other face's; a named policy runs on top
             {
                 // Everything after "/theme/" is the app id. MobileId is let through for any paired
                 // phone without an app grant.
@@ -137,7 +137,7 @@ internal sealed class Server : IDisposable
             }
             if (request.Path.StartsWith("/__theme/fonts/", StringComparison.Ordinal))
             {
-                // A phone's view pulls the real design-system fonts just like the desktop view (#11) — but
+                // A phone's view pulls the real design-system fonts just like the desktop view — but
                 // only once it has paired: a pairing code in the Wi-Fi isn't grounds to hand out the set.
                 var name = request.Path["/__theme/fonts/".Length..];
                 // The name must match FontName before it reaches ThemePages, which keeps slashes
@@ -164,7 +164,7 @@ internal sealed class Server : IDisposable
                 var app = _apps().FirstOrDefault(a => a.Id == request.Path[6..]);
                 // The API is same-origin, so the browser sends an Origin on every socket and the address is a
                 // redirect target — a tab at an evil site redirects itself to an authed app and proxies that
-                // app's whole API. Cookies don't cross origins; so the socket refuses to say it does (#12).
+                // app's whole API. Cookies don't cross origins; so the socket refuses to say it does.
                 if (phone is null || app is null || !_phones.MayUse(phone, app.Id) || request.Header("origin") != Origin)
                     { await Reply(stream, 403, "text/plain", "Not allowed."u8.ToArray()); return; }
                 await Link(stream, request, phone, app);
@@ -217,17 +217,17 @@ internal sealed class Server : IDisposable
         if (_phones.Pair(key, name) is not var (phone, cookie))
         { await Json(stream, 403, new { ok = false, error = "That pairing code is used up or too old. Show a new one on the PC." }); return; }
 
-        // HttpOnly: the tude can't read it, not even deliberately (§2.3). SameSite=Strict: nothing else a
-        // phone's browser is already logged in to can reach it (NFR-SEC-04).
+        // HttpOnly: the tude can't read it, not even deliberately. SameSite=Strict: nothing else a
+        // phone's browser is already logged in to can reach it.
         var set = $"{Cookie}={cookie}; Path=/; Max-Age=63072000; HttpOnly; SameSite=Strict" + (_certificate is null ? "" : "; Secure");
         await Json(stream, 200, new { ok = true, pc = _pc, name = phone.Name }, cookie: set);
     }
 
     // ---------------------------------------------------------------- The link
 
-    // The same bridge.invoke shapes as .NET's IpcHub and electrobun's IpcHub (design.md 5.1) — a frontend meets
+    // The same bridge.invoke shapes as .NET's IpcHub and electrobun's IpcHub — a frontend meets
     // one contract no matter which shell it's in. An event is an id-less notice. Only this phone's tude, and
-    // nothing it asks for below the apps list (NFR-SEC-04).
+    // nothing it asks for below the apps list.
     private async Task Link(Stream stream, Request r, Phones.Phone phone, App app)
     {
         // A key of 64 characters or more is refused before it reaches the hash.
@@ -275,7 +275,7 @@ internal sealed class Server : IDisposable
                 message.SetLength(0);
 
                 // Policy once more before anything of this app's runs: a grant above the pairing is the whole
-                // point of design-extra.md, and a socket that was open when it left gets no second invoke.
+                // point, and a socket that was open when it left gets no second invoke.
                 var still = _phones.Find(r.CookieValue(Cookie));
                 // The cookie is checked again for every message, not just at upgrade. If the phone
                 // is forgotten or loses the grant, the loop ends before the next invoke reaches
@@ -290,12 +290,12 @@ internal sealed class Server : IDisposable
         finally { _links.TryRemove(socket, out _); }
     }
 
-    /// <summary>Parses one invoke, same shape as .NET's IpcHub and electrobun's IpcHub (design.md 5.1) —
+    /// <summary>Parses one invoke, same shape as .NET's IpcHub and electrobun's IpcHub —
     /// a frontend meets one contract whether it's on the PC or on a phone.</summary>
     private async Task Answer(WebSocket socket, SemaphoreSlim gate, string app, string text)
     {
         JsonElement? id = null;
-        // A throw from the host's ask is a method error, same as electrobun's bridge (#13).
+        // A throw from the host's ask is a method error, same as electrobun's bridge.
         JsonObject reply = new() { ["jsonrpc"] = "2.0" };
         try
         {
@@ -340,7 +340,7 @@ internal sealed class Server : IDisposable
     }
 
     /// <summary>Notices out to every open link of the app named in the args, same as the other transports
-    /// and as on the PC (design.md 5.1).</summary>
+    /// and as on the PC.</summary>
     public void Tell(string app, string method, JsonElement? param)
     {
         var frame = new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method,
@@ -352,7 +352,7 @@ internal sealed class Server : IDisposable
     }
 
     /// <summary>Closes every phone link, for a policy change: the link revalidates the policy on each invoke
-    /// (above), so closing is where "this phone no longer gets this app" becomes immediate (design-extra.md).</summary>
+    /// (above), so closing is where "this phone no longer gets this app" becomes immediate.</summary>
     public void DropLinks()
     {
         // Abort makes the pending ReceiveAsync throw. The link's finally and the connection's
@@ -363,7 +363,7 @@ internal sealed class Server : IDisposable
     // ---------------------------------------------------------------- Files on disk
 
     /// <summary>Runs root + relative through one honest door and serves the answer — no traversal, always <see cref="File.Exists"/>,
-    /// the type of what the disk says rather than what the request asked for (FR-X2, OQ-17). Framable only when it's a tude's own brain.</summary>
+    /// the type of what the disk says rather than what the request asked for. Framable only when it's a tude's own brain.</summary>
     private async Task File_(Stream stream, string root, string relative, bool framed)
     {
         var path = Inside(root, relative);
@@ -380,7 +380,7 @@ internal sealed class Server : IDisposable
         await Reply(stream, 200, type, await File.ReadAllBytesAsync(path), framed: framed);
     }
 
-    /// <summary>Percent-encoding, the separator this OS happens to use, backslashes — none of it can carry ".." through (NFR-SEC-04).</summary>
+    /// <summary>Percent-encoding, the separator this OS happens to use, backslashes — none of it can carry ".." through.</summary>
     internal static string? Inside(string root, string relative)
     {
         string decoded;
@@ -421,8 +421,8 @@ internal sealed class Server : IDisposable
         Reply(s, status, "application/json", JsonSerializer.SerializeToUtf8Bytes(body, Rpc.Json), cookie);
 
     /// <summary>
-    /// One answer; everything the phone loads comes out the same way — one origin (case 08), TLS except on loopback
-    /// (FR-X6), no sniffing. <paramref name="framed"/> is only for a shipped app's own brain: §1.4's example app frames
+    /// One answer; everything the phone loads comes out the same way — one origin, TLS except on loopback,
+    /// no sniffing. <paramref name="framed"/> is only for a shipped app's own brain: the example app frames
     /// a TECH page this same listener serves, which the other pages' <c>frame-ancestors 'none'</c> would refuse — one
     /// origin, so the line has to differ per file. That's the safe direction: an attacker isn't on this listener.
     /// </summary>
