@@ -82,7 +82,7 @@ internal sealed class BackEnd : IBackEnd
             // The old server is stopped before the new one binds, so the port is free to reuse.
             Stop(null);
             _self = self;
-            Start(self.Address, $"{self.Dns}:{47443}", self.Name, certificate);
+            Start(self.Address, $"{self.Dns}:{Server.Port}", self.Name, certificate);
         }
         // This is raised outside the lock, because Status takes the same lock again.
         Changed();
@@ -111,7 +111,7 @@ internal sealed class BackEnd : IBackEnd
             // rather than taking the state as unchanged.
             _server = null;
             _self = null;
-            _problem = $"Bridge Mobile couldn't open its port ({47443}). Another program may be using it.";
+            _problem = $"Bridge Mobile couldn't open its port ({Server.Port}). Another program may be using it.";
         }
     }
 

@@ -82,7 +82,7 @@ public sealed class TailnetTests
         bool Lasts()
         {
             using var check = Process.Start("nsenter", [$"--net=/proc/{program.Id}/ns/net", "sh", "-c",
-                "openssl s_client -connect 100.100.100.100:47443 </dev/null 2>/dev/null | openssl x509 -noout -checkend 1209660"])!;
+                $"openssl s_client -connect 100.100.100.100:{Server.Port} </dev/null 2>/dev/null | openssl x509 -noout -checkend 1209660"])!;
             check.WaitForExit();
             return check.ExitCode == 0;
         }
