@@ -14,12 +14,12 @@ public sealed class PackageStore
 
     public static PackageStore For(string id) => new(Path.Combine(Paths.Root, "packages", id));
 
-    private string File_(string name) => Path.Combine(_folder, name + ".json");
+    private string PathOf(string name) => Path.Combine(_folder, name + ".json");
 
     // Null when nothing is stored under the name; a corrupt file lets its JsonException out.
     public JsonElement? Doc(string name)
     {
-        var path = File_(name);
+        var path = PathOf(name);
         if (!File.Exists(path)) return null;
         using var doc = JsonDocument.Parse(File.ReadAllBytes(path));
         return doc.RootElement.Clone();
@@ -28,6 +28,6 @@ public sealed class PackageStore
     public void SetDoc(string name, JsonElement element)
     {
         Directory.CreateDirectory(_folder);
-        File.WriteAllText(File_(name), element.GetRawText());
+        File.WriteAllText(PathOf(name), element.GetRawText());
     }
 }
