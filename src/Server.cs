@@ -55,6 +55,9 @@ internal sealed class Server : IDisposable
         _ = Accept();
     }
 
+    // The certificate served, or null over plain HTTP.
+    public X509Certificate2? Certificate => _certificate;
+
     public string Origin => (_certificate is null ? "http://" : "https://") + _host;
 
     private async Task Accept()

@@ -24,8 +24,8 @@ internal sealed class BackEnd : IBackEnd
     /// </summary>
     private readonly ConcurrentDictionary<long, TaskCompletionSource<JsonElement?>> _waiting = new();
     /// <summary>
-    /// This lock guards _server, _certificate, _self, _problem and _disposed. The timer thread and
-    /// window calls both change them.
+    /// This lock guards _server, _self, _problem and _disposed. The timer thread and window calls
+    /// both change them.
     /// </summary>
     private readonly object _lock = new();
     private readonly System.Threading.Timer _timer;
@@ -33,7 +33,6 @@ internal sealed class BackEnd : IBackEnd
     private IReadOnlyList<Server.App> _apps = Array.Empty<Server.App>();
     private bool _appsKnown;
     private Server? _server;
-    private X509Certificate2? _certificate;
     private Tailnet.Self? _self;
     private string? _problem = "Starting…";
     private long _seq;
@@ -67,13 +66,13 @@ internal sealed class BackEnd : IBackEnd
             // Keep the server and phones we have while Tailscale still says the same, until the
             // certificate served comes within the time in which Tailnet renews it.
             var serving = _server is not null && _self == self;
-            if (serving && _certificate!.NotAfter > DateTime.Now.Add(Tailnet.Renewal)) return;
+            if (serving && _server!.Certificate!.NotAfter > DateTime.Now.Add(Tailnet.Renewal)) return;
 
             // A failed certificate leaves no server, because the phones reach it only over HTTPS.
             var certificate = Tailnet.Certificate(self, out var error);
             if (certificate is null) { Stop(error); return; }
             // A renewal that gave back the certificate already served keeps the server as it is.
-            if (serving && certificate.Thumbprint == _certificate!.Thumbprint)
+            if (serving && certificate.Thumbprint == _server!.Certificate!.Thumbprint)
             {
                 certificate.Dispose();
                 return;
@@ -100,7 +99,6 @@ internal sealed class BackEnd : IBackEnd
                 _phones,
                 () => _apps,
                 Ask);
-            _certificate = certificate;
             _problem = null;
             Log.Info("mobile: serving on this PC's Tailscale address");
         }
